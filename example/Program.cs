@@ -40,8 +40,7 @@ internal static class Program
         PrintPicker(editor);
 
         Step("The player clicks the hidden category's tab");
-        Transform tabs = editor.categoryTabs;
-        Enumerable.Range(0, tabs.childCount).Select(tabs.GetChild).Last().GetComponent<Button>().onClick.Invoke();
+        Children(editor.categoryTabs).Last().GetComponent<Button>().onClick.Invoke();
         PrintPicker(editor);
 
         Step("The game initializes the decoration list");
@@ -50,8 +49,7 @@ internal static class Program
         PrintDecorationList(list);
 
         Step("The player clicks AddParticle");
-        Transform buttons = list.buttonsContainer;
-        Enumerable.Range(0, buttons.childCount).Select(buttons.GetChild)
+        Children(list.buttonsContainer)
             .First(button => button.GetComponent<Image>().sprite == GCS.levelEventIcons[LevelEventType.AddParticle])
             .GetComponent<Button>().onClick.Invoke();
         Console.WriteLine($"Decorations: {Names(editor.decorations)}; selected: {Names(editor.selectedDecorations)}; undo states: {editor.undoStates.Count}");
@@ -79,13 +77,14 @@ internal static class Program
 
     private static int PatchedMethods() => Harmony.GetAllPatchedMethods().Count(method => Harmony.GetPatchInfo(method).Owners.Count > 0);
 
+    private static IEnumerable<Transform> Children(Transform parent) => Enumerable.Range(0, parent.childCount).Select(parent.GetChild);
+
     private static void Step(string title) => Console.WriteLine($"{Environment.NewLine}== {title} ==");
 
     private static void PrintPicker(scnEditor editor)
     {
         Console.WriteLine($"Event picker, showing {editor.currentCategory}:");
-        Transform tabs = editor.categoryTabs;
-        Console.WriteLine("  tabs: " + string.Join(", ", Enumerable.Range(0, tabs.childCount).Select(tabs.GetChild)
+        Console.WriteLine("  tabs: " + string.Join(", ", Children(editor.categoryTabs)
             .Select(tab => tab.gameObject.name + (tab.gameObject.activeSelf ? "" : " (hidden)"))));
         foreach (KeyValuePair<LevelEventCategory, List<LevelEventButton>> bucket in editor.eventButtons)
         {
@@ -97,8 +96,7 @@ internal static class Program
 
     private static void PrintDecorationList(PropertyControl_DecorationsList list)
     {
-        Transform buttons = list.buttonsContainer;
-        Console.WriteLine("Decoration list: " + string.Join(", ", Enumerable.Range(0, buttons.childCount).Select(buttons.GetChild)
+        Console.WriteLine("Decoration list: " + string.Join(", ", Children(list.buttonsContainer)
             .Select(button => $"{button.GetComponent<Image>().sprite.name} ({button.gameObject.name}{(button.gameObject.activeSelf ? "" : ", hidden")})")));
     }
 
