@@ -279,7 +279,7 @@ namespace ADOFAI.HiddenEditorFeatures
                 return null;
             }
 
-            if (!CanExposeParticle(particleType, out Sprite particleIcon))
+            if (!CanExposeParticle(particleType, out _))
             {
                 return null;
             }
@@ -339,7 +339,7 @@ namespace ADOFAI.HiddenEditorFeatures
                 // Prefers a newly added child whose Image shows the AddParticle icon, taking the
                 // one with the highest sibling index. If none matches, the fallback below takes
                 // the last new child in sibling order.
-                GameObject particleButton = addedButtons
+                GameObject createdButton = addedButtons
                     .Where(candidate =>
                     {
                         Image image = candidate.GetComponent<Image>();
@@ -348,14 +348,14 @@ namespace ADOFAI.HiddenEditorFeatures
                     .OrderBy(candidate => candidate.transform.GetSiblingIndex())
                     .LastOrDefault();
 
-                if (particleButton == null)
+                if (createdButton == null)
                 {
-                    particleButton = addedButtons
+                    createdButton = addedButtons
                         .OrderBy(candidate => candidate.transform.GetSiblingIndex())
                         .LastOrDefault();
                 }
 
-                if (particleButton == null)
+                if (createdButton == null)
                 {
                     Main.WarnOnce("particle:button-not-created", "The decoration initializer did not create an AddParticle button; feature skipped.");
                     return;
@@ -363,9 +363,9 @@ namespace ADOFAI.HiddenEditorFeatures
 
                 // Marked as owned even though the game instantiated it, so DestroyParticleButton
                 // removes it on shutdown.
-                ReplaceTrackedParticleButton(particleButton, true, decorationsList);
-                particleButton.name = "HiddenEditorFeatures_AddParticle";
-                Button button = particleButton.GetComponent<Button>();
+                ReplaceTrackedParticleButton(createdButton, true, decorationsList);
+                createdButton.name = "HiddenEditorFeatures_AddParticle";
+                Button button = createdButton.GetComponent<Button>();
                 if (button != null)
                 {
                     // Visibility and interactivity follow the current toggle value rather than
@@ -373,7 +373,7 @@ namespace ADOFAI.HiddenEditorFeatures
                     button.interactable = Main.ShouldEnableHiddenItems;
                 }
 
-                particleButton.SetActive(Main.ShouldEnableHiddenItems);
+                createdButton.SetActive(Main.ShouldEnableHiddenItems);
                 Main.Log("Enabled hidden item: AddParticle.");
             }
             catch (Exception exception)
@@ -481,7 +481,7 @@ namespace ADOFAI.HiddenEditorFeatures
             }
 
             object preferredButton = null;
-            List<object> legacyButtons = new List<object>();
+            List<object> duplicateButtons = new List<object>();
             foreach (DictionaryEntry bucketEntry in eventButtons)
             {
                 if (!(bucketEntry.Value is IList buttons))
@@ -507,14 +507,14 @@ namespace ADOFAI.HiddenEditorFeatures
                     }
                     else if (!ReferenceEquals(preferredButton, button))
                     {
-                        legacyButtons.Add(button);
+                        duplicateButtons.Add(button);
                     }
                 }
             }
 
-            foreach (object legacyButton in legacyButtons)
+            foreach (object duplicateButton in duplicateButtons)
             {
-                DestroyDuplicateEventButton(legacyButton);
+                DestroyDuplicateEventButton(duplicateButton);
             }
 
             if (preferredButton != null)
