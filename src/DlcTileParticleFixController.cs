@@ -72,17 +72,15 @@ namespace ADOFAI.HiddenEditorFeatures
                 SpriteRenderer hitRenderer = effect.GetComponentInChildren<SpriteRenderer>();
                 for (int i = 0; i < emberCount; i++)
                 {
-                    float angle = emberStep * i;
-                    Color color = new Color(1f, 1f, 1f, 0.72f);
                     SpawnParticle(
                         "HiddenEditorFeatures.HotTileEmber",
                         hotSprite,
                         effect.transform.position,
-                        angle,
+                        emberStep * i,
                         UnityEngine.Random.Range(0.5f, 2f),
                         UnityEngine.Random.Range(0.5f, 1.2f) * GetPitchMultiplier(),
                         UnityEngine.Random.Range(0.65f, 1f),
-                        color,
+                        new Color(1f, 1f, 1f, 0.72f),
                         hitRenderer);
                 }
 
@@ -138,7 +136,6 @@ namespace ADOFAI.HiddenEditorFeatures
 
                 for (int i = 0; i < starCount; i++)
                 {
-                    Color color = new Color(1f, 1f, 1f, 0.78f);
                     SpawnParticle(
                         "HiddenEditorFeatures.ColdTileStar",
                         coldStarSprite,
@@ -147,13 +144,12 @@ namespace ADOFAI.HiddenEditorFeatures
                         UnityEngine.Random.Range(1f, 2f),
                         UnityEngine.Random.Range(0.5f, 0.9f) * pitchMultiplier,
                         UnityEngine.Random.Range(0.55f, 0.8f),
-                        color,
+                        new Color(1f, 1f, 1f, 0.78f),
                         hitRenderer);
                 }
 
                 for (int i = 0; i < glowCount; i++)
                 {
-                    Color color = new Color(1f, 1f, 1f, 0.62f);
                     SpawnParticle(
                         "HiddenEditorFeatures.ColdTileGlow",
                         coldGlowSprite,
@@ -162,7 +158,7 @@ namespace ADOFAI.HiddenEditorFeatures
                         UnityEngine.Random.Range(0.4f, 1.2f),
                         UnityEngine.Random.Range(0.9f, 1.5f) * pitchMultiplier,
                         UnityEngine.Random.Range(1.2f, 1.7f),
-                        color,
+                        new Color(1f, 1f, 1f, 0.62f),
                         hitRenderer);
                 }
 
@@ -439,8 +435,7 @@ namespace ADOFAI.HiddenEditorFeatures
             {
                 Type type = ReflectionHelper.FindType("scrConductor");
                 object instance = type == null ? null : ReflectionHelper.GetStaticProperty(type, "instance");
-                object song;
-                if (instance == null || !ReflectionHelper.TryGetField(instance, "song", out song) || !(song is AudioSource audioSource))
+                if (instance == null || !ReflectionHelper.TryGetField(instance, "song", out object song) || !(song is AudioSource audioSource))
                 {
                     return 1f;
                 }
